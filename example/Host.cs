@@ -23,7 +23,8 @@ public sealed class Host
         Transport.Sent.Clear();
         PhotonNetwork.IsMasterClient = true;
         GameHandler.IsOnIsland = false;
-        MakeItems();
+        // The item database is an asset: made once, like the plug-in's icon cache.
+        if (ItemDatabase.Instance.Objects.Count == 0) MakeItems();
 
         Paths.GameRootPath = root;
         foreach (Type t in Assembly.Load("JalnoNex").GetTypes())
@@ -39,9 +40,6 @@ public sealed class Host
     // Made-up items, with ids and names from the plug-in's own lists.
     static void MakeItems()
     {
-        ItemDatabase db = ItemDatabase.Instance;
-        db.Objects.Clear();
-        db.itemLookup.Clear();
         AddItem<Item>(0, "Airline Food", "Airline Food", Item.ItemTags.Consumable, Plain(new Color(0.9f, 0.8f, 0.5f)));
         AddItem<Item>(13, "Secret Item", "Secret Item", 0, null);
         AddItem<Item>(40, "C_Pawn_White", "Pawn", 0, null);
@@ -176,7 +174,10 @@ public sealed class Host
                 case "key": Engine.Press((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); Engine.Frame(); break;
                 case "click": Click(arg); Engine.Frame(); break;
                 case "type": Engine.Type(arg); Engine.Frame(); break;
-                case "screen": foreach (Engine.DrawnControl d in Engine.Drawn) Console.WriteLine(d); break;
+                case "screen":
+                    foreach (Engine.DrawnControl d in Engine.Drawn) Console.WriteLine(d);
+                    Console.WriteLine("cursor " + Cursor.lockState + (Cursor.visible ? ", shown" : ", hidden"));
+                    break;
                 case "light": new GameObject("Campfire " + ++_fires).AddComponent<Campfire>().Light_Rpc(true); break;
                 case "die": Find(arg).RPCA_Die(); break;
                 case "zombify": Find(arg).RPCA_Zombify(); break;
