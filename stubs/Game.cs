@@ -16,12 +16,11 @@ public static class GameHandler
     public static bool IsOnIsland { get; set; }
 }
 
+// Lighting itself (flames, the next segment) is the game's; the plug-in only hooks it.
 public class Campfire : MonoBehaviour
 {
-    public bool lit;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Light_Rpc(bool updateSegment) { lit = true; }
+    public void Light_Rpc(bool updateSegment) { }
 }
 
 public class CharacterData

@@ -32,7 +32,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, AllBuffered }
+    public enum RpcTarget { Others, AllBuffered }
 
     public class PhotonView : MonoBehaviour
     {

@@ -48,7 +48,6 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public override string ToString() { return "(" + x.ToString("F0") + ", " + y.ToString("F0") + ")"; }
     }
 
     public struct Vector3
