@@ -107,7 +107,7 @@ public sealed class Host
         return c;
     }
 
-    static Character Find(string name)
+    public static Character Find(string name)
     {
         Character c = Character.AllCharacters.Find(x => x.characterName == name);
         if (c == null) throw new ArgumentException("no player named " + name);

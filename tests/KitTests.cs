@@ -4,8 +4,6 @@ using Xunit;
 
 public class KitTests : HostTest
 {
-    static Character Find(string name) { return Character.AllCharacters.Find(c => c.characterName == name); }
-
     static void Hold(ItemSlot slot, ushort id) { slot.SetItem(ItemDatabase.Instance.itemLookup[id], new ItemInstanceData(Guid.NewGuid())); }
 
     [Fact]
@@ -41,9 +39,9 @@ public class KitTests : HostTest
     {
         Start();
         Run("join Ann", "join Robo bot", "join Cid", "join Dan", "join Eve", "island", "client");
-        Find("Cid").data.carrier = Find("Dan");
-        Find("Dan").data.carriedPlayer = Find("Cid");
-        Find("Eve").data.fullyConscious = false;
+        Host.Find("Cid").data.carrier = Host.Find("Dan");
+        Host.Find("Dan").data.carriedPlayer = Host.Find("Cid");
+        Host.Find("Eve").data.fullyConscious = false;
         Assert.DoesNotContain("handed", Run("wait 12"));
         string log = Run("host", "wait 12");
         Assert.Equal(2, Count(log, "handed the starter kit"));
@@ -75,7 +73,7 @@ public class KitTests : HostTest
     public void KitItemsWhoseSlotHoldsAnotherItemAreSpawnedInFront()
     {
         Start("[StarterKit]", "PocketSlot1ItemID = -1", "PocketSlot2ItemID = 25", "BackpackSlot4ItemID = 30");
-        Player me = Find("Me").player;
+        Player me = Host.Find("Me").player;
         Hold(me.itemSlots[0], 30);
         Hold(me.itemSlots[1], 25);
         // A worn Fannypack carries two slots, so the kit's fourth back slot spills too.

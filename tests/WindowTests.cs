@@ -30,7 +30,7 @@ public class WindowTests : HostTest
     public void TheMenuKeyTogglesTheWindowOncePerPressAndFreesInputAndCursor()
     {
         Start();
-        CharacterInput input = Character.AllCharacters[0].GetComponent<CharacterInput>();
+        CharacterInput input = Host.Find("Me").GetComponent<CharacterInput>();
         Assert.Contains("cursor Locked, hidden", Run("wait 1", "screen"));
         Assert.Contains("box \"JalnoNex\"", Run("key F5", "screen"));
         Assert.Contains("cursor None, shown", Run("wait 1", "screen"));
