@@ -374,16 +374,16 @@ namespace JalnoNex
             int wi = (int)want;
             if (wi <= 0 || wi >= _packProbed.Length) return null;
             if (_packProbed[wi]) return _packPrefab[wi];
-            // The kind is marked probed before the search, so a miss is cached as null and that
-            // kind is never searched again.
-            _packProbed[wi] = true;
             try
             {
-                // Ids 0..1000 are probed, and the first Backpack of the wanted kind wins.
+                // Ids 0..1000 are probed, and the first Backpack of the wanted kind wins. The kind
+                // counts as probed once the database holds an item, so a miss is cached as null
+                // only after the database has loaded.
                 for (int id = 0; id <= 1000; id++)
                 {
                     Item item = null;
                     if (!ItemDatabase.TryGetItem((ushort)id, out item) || item == null) continue;
+                    _packProbed[wi] = true;
                     Backpack bp = item as Backpack;
                     if (bp != null && bp.backpackType == want)
                     {

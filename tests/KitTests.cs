@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -63,6 +64,12 @@ public class KitTests : HostTest
     {
         Start("[StarterKit]", "PocketSlot1ItemID = -1", "PocketSlot3ItemID = 25", "BackpackKind = 2",
             "BackpackSlot2ItemID = 65", "BackpackSlot3ItemID = 30");
+        // The window first draws the back tile while the item database is still empty.
+        Dictionary<ushort, Item> loaded = new Dictionary<ushort, Item>(ItemDatabase.Instance.itemLookup);
+        ItemDatabase.Instance.itemLookup.Clear();
+        try { Run("key F5"); }
+        finally { foreach (KeyValuePair<ushort, Item> e in loaded) ItemDatabase.Instance.itemLookup[e.Key] = e.Value; }
+        Run("key F5");
         string log = Run("island", "wait 12");
         Assert.Equal(1, Count(log, "RPC SyncInventoryRPC to Others on Me: byte[59], False"));
         Assert.DoesNotContain("InstantiateItemRoom", log);
