@@ -296,15 +296,15 @@ namespace JalnoNex
                     Item loose = WorldItemWithGuid(oldGuid);
                     if (loose != null)
                     {
-                        float dist0 = float.MaxValue;
-                        try { dist0 = Vector3.Distance(loose.transform.position, c.Center); } catch { }
+                        float dist = float.MaxValue;
+                        try { dist = Vector3.Distance(loose.transform.position, c.Center); } catch { }
                         // Within BACKPACK_NEARBY (10 m) nothing is equipped. The pocket step still
                         // runs and the player still counts as served.
-                        if (dist0 <= BACKPACK_NEARBY)
+                        if (dist <= BACKPACK_NEARBY)
                         {
                             // This logs once per guid while the item stays nearby.
                             if (_bpSkipSeen.Add(oldGuid))
-                                Logger.LogInfo("no backpack handed out - the last one is lying " + dist0.ToString("F0") + " m away");
+                                Logger.LogInfo("no backpack handed out - the last one is lying " + dist.ToString("F0") + " m away");
                             return; // walk over and grab it
                         }
                         // Once the item is farther than 10 m, the log can fire again if it comes
@@ -571,9 +571,9 @@ namespace JalnoNex
                 string name = c.characterName;
                 if (!string.IsNullOrEmpty(name)) return name;
                 // Fall back to the Photon player, then the actor number.
-                Photon.Realtime.Player pp = null;
-                try { if (c.photonView != null) pp = c.photonView.Owner; } catch { }
-                if (pp != null) return !string.IsNullOrEmpty(pp.NickName) ? pp.NickName : "Actor " + pp.ActorNumber;
+                Photon.Realtime.Player owner = null;
+                try { if (c.photonView != null) owner = c.photonView.Owner; } catch { }
+                if (owner != null) return !string.IsNullOrEmpty(owner.NickName) ? owner.NickName : "Actor " + owner.ActorNumber;
                 return "Player";
             }
             catch { return "Player"; }
@@ -586,12 +586,12 @@ namespace JalnoNex
             StringBuilder sb = new StringBuilder(s.Length);
             // Everything from '<' to the next '>' is dropped. After an unclosed '<', the rest of
             // the name is dropped.
-            bool depth = false;
+            bool inTag = false;
             foreach (char ch in s)
             {
-                if (ch == '<') { depth = true; continue; }
-                if (ch == '>') { depth = false; continue; }
-                if (depth) continue;
+                if (ch == '<') { inTag = true; continue; }
+                if (ch == '>') { inTag = false; continue; }
+                if (inTag) continue;
                 sb.Append(ch);
             }
             return sb.ToString().Trim();
@@ -698,7 +698,7 @@ namespace JalnoNex
             // Set first, so if creating a style throws, InitStyles is not retried.
             _stylesReady = true;
             // A plain white background lets GUI.backgroundColor alone set each button's colour.
-            Texture2D nil = MakeTex(Color.white);
+            Texture2D white = MakeTex(Color.white);
             _windowStyle = new GUIStyle(GUI.skin.window);
             _windowStyle.normal.background = MakeTex(BgWindow);
             _windowStyle.onNormal.background = _windowStyle.normal.background;
@@ -724,9 +724,9 @@ namespace JalnoNex
             _dimStyle.fontSize = 12;
             _dimStyle.normal.textColor = new Color(TxtLabel.r, TxtLabel.g, TxtLabel.b, 0.75f);
             _buttonStyle = new GUIStyle(GUI.skin.button);
-            _buttonStyle.normal.background = nil;
-            _buttonStyle.hover.background = nil;
-            _buttonStyle.active.background = nil;
+            _buttonStyle.normal.background = white;
+            _buttonStyle.hover.background = white;
+            _buttonStyle.active.background = white;
             _buttonStyle.normal.textColor = TxtButton;
             _buttonStyle.hover.textColor = TxtButton;
             _buttonStyle.active.textColor = TxtButton;
@@ -1396,9 +1396,9 @@ namespace JalnoNex
                 // Renames override the game's own UI name.
                 if (Renames.TryGetValue(id, out renamed)) display = renamed;
                 KitItem entry = new KitItem { id = id, display = display, internalName = internalName, icon = IconFor(internalName, prefab) };
-                int fr;
-                string fk;
-                if (Family(internalName, out fr, out fk)) { entry.rank = fr; entry.sortKey = fk; }
+                int familyRank;
+                string familyKey;
+                if (Family(internalName, out familyRank, out familyKey)) { entry.rank = familyRank; entry.sortKey = familyKey; }
                 else { entry.rank = TagRank(prefab); entry.sortKey = internalName; }
                 list.Add(entry);
             }
