@@ -84,7 +84,7 @@ namespace JalnoNex
             foreach (string m in new string[] { "RPCA_Die", "RPCA_SetDead", "RPCA_Zombify" })
                 Hook(h, AccessTools.Method(typeof(Character), m), null, typeof(DownPatch));
             Hook(h, AccessTools.Method(typeof(CharacterInput), "Sample", new Type[] { typeof(bool) }), typeof(MenuInputPatch), typeof(MenuInputPatch));
-            Hook(h, AccessTools.Method(typeof(CursorHandler), "Update", null, null), null, typeof(MenuCursorPatch));
+            Hook(h, AccessTools.Method(typeof(CursorHandler), "Update"), null, typeof(MenuCursorPatch));
             Logger.LogInfo(PluginName + " " + PluginVersion + " loaded. Menu key: " + MenuKey);
         }
 
